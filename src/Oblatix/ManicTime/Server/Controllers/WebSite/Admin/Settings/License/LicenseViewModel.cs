@@ -1,0 +1,16 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
+
+/// <summary>
+/// For a trial, only LicenseType and Quantity are filled in.
+/// </summary>
+public class LicenseViewModel
+{
+    public string? LicenseType { get; set; }
+    public string? LicenseName { get; set; }
+    public string? LicenseKey { get; set; }
+    public DateTime? FreeUpgradeExpirationDate { get; set; }
+    public int? Quantity { get; set; }
+    public string? LicenseKeyHash { get; set; }
+}
