@@ -1,0 +1,9 @@
+/// <summary>
+/// Where a report option comes from; written to XML as ApiSource unless it is the default.
+/// </summary>
+internal enum SettingKind
+{
+    None,
+    Local,
+    Api
+}

@@ -1,0 +1,56 @@
+using Microsoft.ApplicationInsights.Channel;
+using Microsoft.ApplicationInsights.DataContracts;
+using Microsoft.ApplicationInsights.Extensibility;
+using Oblatix.ManicTime.Server.AppInsights;
+
+namespace Server.Tests;
+
+[Collection("server")]
+public class StartTests(ServerFixture server)
+{
+    [Fact]
+    public void ReportOptionsSurviveAnXmlRoundTrip()
+    {
+        var options = new ReportOptions { Title = "Weekly", Comment = "secret note", Rank = 2, Kind = SettingKind.Api, IsEnabled = true, IsLocked = false };
+
+        var copy = new ReportOptions();
+        copy.LoadFromXml(options.ToXml(true));
+
+        Assert.Equal(("Weekly", "secret note", 2, SettingKind.Api, true, false),
+            (copy.Title, copy.Comment, copy.Rank, copy.Kind, copy.IsEnabled, copy.IsLocked));
+        Assert.Equal("secret note"u8.ToArray(), copy.Attachment);
+    }
+
+    [Fact]
+    public void StartEnablesSamplingAndExcludedCategoriesStayWhole()
+    {
+        server.CreateClient();
+        Assert.Contains(server.Logs, line => line.StartsWith("Sampling enabled: {\"Percentage\":50.0"));
+
+        var passed = new List<ITelemetry>();
+        var processor = new ExtendedSamplingTelemetryProcessor(new Collect(passed), ["Cache"], SeverityLevel.Warning);
+        var cache = new TraceTelemetry("hit", SeverityLevel.Information) { Properties = { ["CategoryName"] = "cache.Sync" } };
+        var other = new TraceTelemetry("hit", SeverityLevel.Information) { Properties = { ["CategoryName"] = "Web" } };
+        var warning = new TraceTelemetry("slow", SeverityLevel.Warning);
+        processor.Process(cache);
+        processor.Process(other);
+        processor.Process(warning);
+
+        Assert.Equal(3, passed.Count);
+        Assert.Equal(100, ((ISupportSampling)cache).SamplingPercentage);
+        Assert.Null(((ISupportSampling)other).SamplingPercentage);
+        Assert.Equal(100, ((ISupportSampling)warning).SamplingPercentage);
+    }
+
+    [Fact]
+    public void StartSetsTheCipherKeys()
+    {
+        server.CreateClient();
+        Assert.Equal("token", TripleDesCipher.Decrypt(TripleDesCipher.Encrypt("token")));
+    }
+
+    private sealed class Collect(List<ITelemetry> passed) : ITelemetryProcessor
+    {
+        public void Process(ITelemetry item) => passed.Add(item);
+    }
+}
