@@ -1,11 +1,17 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
 using MySqlConnector;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Core.Database;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;
+WebApplication app = null;
 
 TripleDesCipher.SetKey(Convert.FromBase64String(configuration["Encryption:TripleDesKey"]));
 TripleDesCipher.SetIv(Convert.FromBase64String(configuration["Encryption:TripleDesIv"]));
@@ -22,23 +28,75 @@ await using (var connection = new MySqlConnection(configuration.GetConnectionStr
 // child scope of it, so code that runs before the host (data protection) can resolve from it.
 var containerBuilder = new ContainerBuilder();
 containerBuilder.RegisterInstance<IConfiguration>(configuration);
+containerBuilder.Register(_ => app.Services.GetRequiredService<ILoggerFactory>()).As<ILoggerFactory>().ExternallyOwned();
 containerBuilder.RegisterType<ManicTimeDbConnection>().AsSelf();
+containerBuilder.RegisterType<GlobalAppSettings>().AsSelf().SingleInstance();
+containerBuilder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshotForGlobalScope()).As<IGlobalAppSettingsSnapshot>();
+containerBuilder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+containerBuilder.RegisterType<ServerRoleDatabase>().AsSelf().SingleInstance();
+containerBuilder.RegisterType<PasswordHasher>().AsSelf().SingleInstance();
+containerBuilder.RegisterType<TokenGenerator>().AsSelf().SingleInstance();
+containerBuilder.RegisterType<AuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>();
+containerBuilder.RegisterType<FileSystemXmlRepository>().AsSelf();
+var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
+if (authenticationType == "ManicTime")
+{
+    containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
+}
 var container = containerBuilder.Build();
 
 builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
+builder.Services.AddHttpContextAccessor();
 builder.Services.AddControllers().AddNewtonsoftJson();
-builder.Services.AddAuthentication();
+var authentication = builder.Services.AddAuthentication(ManicTimeAuthenticationModule.Scheme);
+if (authenticationType == "ManicTime")
+{
+    authentication.AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationHandler>(ManicTimeAuthenticationModule.Scheme, null);
+}
 builder.Services.AddAuthorization();
 builder.Services.AddApplicationInsightsTelemetry();
 builder.Services.Configure<AppInsightsSamplingSettings>(configuration.GetSection("AppInsightsSampling"));
+builder.Services.AddAutofacKeyManagement(container);
 
-var app = builder.Build();
+app = builder.Build();
+
+// The administrator of the first start, made when the users table is empty.
+var userDatabase = app.Services.GetRequiredService<IUserDatabase>();
+if ((await userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, default)).Length == 0)
+{
+    var email = configuration["Administrator:Email"];
+    var administrator = await userDatabase.SaveAsync(ServerUser.CreateNew(UserType.ManicTimeUser, email.ToLowerInvariant(), email, email,
+        app.Services.GetRequiredService<PasswordHasher>().HashPassword(configuration["Administrator:Password"]),
+        TripleDesCipher.Encrypt(app.Services.GetRequiredService<TokenGenerator>().Generate()),
+        TripleDesCipher.Encrypt(app.Services.GetRequiredService<TokenGenerator>().Generate())), default);
+    await app.Services.GetRequiredService<ServerRoleDatabase>().AddUserToRoleAsync(administrator.UserId, ServerRoleDatabase.Administrators, default);
+}
+
+// The project's exceptions answer with a status of their own.
+app.Use(async (context, next) =>
+{
+    try
+    {
+        await next(context);
+    }
+    catch (Exception e) when (StatusOf(e) is int status && !context.Response.HasStarted)
+    {
+        context.Response.StatusCode = status;
+        await context.Response.WriteAsync(e.Message);
+    }
+});
 app.UseRouting();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
 app.ConfigureAppInsights();
 app.Run();
+
+static int? StatusOf(Exception exception) => exception switch
+{
+    NotAuthorizedException => StatusCodes.Status403Forbidden,
+    _ => null,
+};
 
 public partial class Program
 {
