@@ -22,7 +22,7 @@ internal class LicenseSettingsUpdater
     {
         // Only a default local license has to name a known user; other license types are saved
         // without this check.
-        if (request.Type == ClientSettingsDbLicenseType.DefaultLocalLicense)
+        if (request.Type == LicenseType.DefaultLocalLicense)
         {
             var user = clientSettingsProvider.SelectUserByLicenseType(request.Name, request.Code);
             if (user == null)

@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
 using MySqlConnector;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Core.Database;
@@ -38,6 +39,8 @@ containerBuilder.RegisterType<PasswordHasher>().AsSelf().SingleInstance();
 containerBuilder.RegisterType<TokenGenerator>().AsSelf().SingleInstance();
 containerBuilder.RegisterType<AuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>();
 containerBuilder.RegisterType<FileSystemXmlRepository>().AsSelf();
+containerBuilder.RegisterType<ClientSettingsProvider>().AsSelf().SingleInstance();
+containerBuilder.RegisterModule<UpdaterRegistrationModule>();
 var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
 if (authenticationType == "ManicTime")
 {

@@ -42,7 +42,7 @@ public class LicenseController : Controller
             return null;
 
         // A trial view fills in only the type and the user count. Name, key and date stay null.
-        if (license.Key.Type == LicenseKeyType.Trial)
+        if (license.Key.Type == LicenseType.Trial)
         {
             return new LicenseViewModel
             {

@@ -1,0 +1,11 @@
+/// <summary>
+/// The kind of a licence key. A trial is the state with no key (stored as "None"); a key with a
+/// name and a code is the default local licence.
+/// </summary>
+internal enum LicenseType
+{
+    None,
+    Standard,
+    Trial = None,
+    DefaultLocalLicense = Standard,
+}

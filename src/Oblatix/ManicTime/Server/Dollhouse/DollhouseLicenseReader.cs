@@ -1,0 +1,17 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Dollhouse;
+
+/// <summary>
+/// The licence status read from the licence server, with what was last seen of that server.
+/// </summary>
+internal class DollhouseLicenseReader(GlobalAppSettings globalAppSettings, ClientSettingsProvider clientSettingsProvider)
+    : LicenseStatusProvider(globalAppSettings, clientSettingsProvider)
+{
+    public DollhouseLicenseCache Cache { get; } = new();
+}
+
+internal class DollhouseLicenseCache
+{
+    public bool LicenseServerIsActive { get; set; } = true;
+}
