@@ -98,6 +98,7 @@ app.Run();
 static int? StatusOf(Exception exception) => exception switch
 {
     NotAuthorizedException => StatusCodes.Status403Forbidden,
+    System.ComponentModel.DataAnnotations.ValidationException => StatusCodes.Status400BadRequest,
     _ => null,
 };
 

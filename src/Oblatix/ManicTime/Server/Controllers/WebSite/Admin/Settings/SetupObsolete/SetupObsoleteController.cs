@@ -315,7 +315,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             Response.ContentType = MediaTypes.ApplicationXml;
             // The XML is encoded as UTF-8 with a byte order mark.
             return new MemoryStream(
-                new UTF8Encoding(true).GetBytes(serialized));
+                new UTF8Encoding(true).GetPreamble().Concat(new UTF8Encoding(true).GetBytes(serialized)).ToArray());
         }
 
         /// <summary>
