@@ -4,9 +4,17 @@ using Microsoft.AspNetCore.Authentication;
 using MySqlConnector;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Core.Database;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -38,6 +46,13 @@ containerBuilder.RegisterType<PasswordHasher>().AsSelf().SingleInstance();
 containerBuilder.RegisterType<TokenGenerator>().AsSelf().SingleInstance();
 containerBuilder.RegisterType<AuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>();
 containerBuilder.RegisterType<FileSystemXmlRepository>().AsSelf();
+containerBuilder.RegisterType<TimelineService>().As<ITimelineService>();
+containerBuilder.RegisterType<ChangeLogDatabase>().AsSelf();
+containerBuilder.RegisterType<TimelineLockService>().AsSelf().SingleInstance();
+containerBuilder.RegisterType<ServerTagTimelineService>().AsSelf();
+containerBuilder.RegisterType<TagImportService>().AsSelf();
+containerBuilder.RegisterType<ErrorHelper>().AsSelf();
+containerBuilder.RegisterModule<MyTimelinesModule>();
 var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
 if (authenticationType == "ManicTime")
 {
@@ -95,6 +110,8 @@ app.Run();
 static int? StatusOf(Exception exception) => exception switch
 {
     NotAuthorizedException => StatusCodes.Status403Forbidden,
+    NotFoundException => StatusCodes.Status404NotFound,
+    OperationValidationException => StatusCodes.Status400BadRequest,
     _ => null,
 };
 
