@@ -9,8 +9,11 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Core.Database;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.UiHandlers;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
@@ -53,6 +56,10 @@ containerBuilder.RegisterType<ServerTagTimelineService>().AsSelf();
 containerBuilder.RegisterType<TagImportService>().AsSelf();
 containerBuilder.RegisterType<ErrorHelper>().AsSelf();
 containerBuilder.RegisterModule<MyTimelinesModule>();
+containerBuilder.RegisterType<Mediator>().As<IMediator>();
+containerBuilder.Register(_ => new RequestTypeCache(typeof(Program).Assembly)).AsSelf().SingleInstance();
+containerBuilder.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
+containerBuilder.RegisterUiHandlers();
 var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
 if (authenticationType == "ManicTime")
 {
@@ -102,6 +109,7 @@ app.Use(async (context, next) =>
 });
 app.UseRouting();
 app.UseAuthentication();
+app.UseUi();
 app.UseAuthorization();
 app.MapControllers();
 app.ConfigureAppInsights();
@@ -111,7 +119,7 @@ static int? StatusOf(Exception exception) => exception switch
 {
     NotAuthorizedException => StatusCodes.Status403Forbidden,
     NotFoundException => StatusCodes.Status404NotFound,
-    OperationValidationException => StatusCodes.Status400BadRequest,
+    OperationValidationException or ArgumentValidationException => StatusCodes.Status400BadRequest,
     _ => null,
 };
 

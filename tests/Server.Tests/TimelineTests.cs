@@ -29,14 +29,16 @@ public class TimelineTests(ServerFixture server)
             server.Services.GetRequiredService<PasswordHasher>().HashPassword(UserPassword)), default);
     }
 
-    public static async Task<Timeline> CreateTimelineAsync(ServerFixture server, int userId, string schemaName, string home, params (string Name, DateTimeOffset Start, TimeSpan Duration)[] activities)
+    public static Change Activity(int entityId, DateTimeOffset start, TimeSpan duration, string field, object value) =>
+        new("Activity", entityId, EntityValues.CreateNonNullValues(new(field, value), ActivityTimeInterval.CreateValidOrNull(start, start + duration).CreateFieldValue()));
+
+    public static async Task<Timeline> CreateTimelineAsync(ServerFixture server, int userId, string schemaName, string home, params Change[] changes)
     {
         var key = Guid.NewGuid().ToString();
         await server.Services.GetRequiredService<ManicTimeDbConnection>().ExecuteAsync("INSERT INTO Timelines (TimelineKey, UserId, SchemaName, Home, DeviceName) VALUES (@key, @userId, @schema, @home, 'Laptop')",
             default, ("@key", key), ("@userId", userId), ("@schema", schemaName), ("@home", home));
         var timeline = await server.Services.GetRequiredService<ITimelineService>().GetTimelineAsync(key, default);
-        await server.Services.GetRequiredService<ChangeLogDatabase>().AddChangesAsync(timeline.TimelineId, activities.Select((a, i) => new Change("Activity", i + 1,
-            EntityValues.CreateNonNullValues(new("name", a.Name), ActivityTimeInterval.CreateValidOrNull(a.Start, a.Start + a.Duration).CreateFieldValue()))).ToArray(), default);
+        await server.Services.GetRequiredService<ChangeLogDatabase>().AddChangesAsync(timeline.TimelineId, changes, default);
         return timeline;
     }
 
@@ -47,14 +49,15 @@ public class TimelineTests(ServerFixture server)
         return client;
     }
 
-    private static readonly DateTimeOffset Day = new(2024, 5, 6, 9, 0, 0, TimeSpan.FromHours(2));
+    public static readonly DateTimeOffset Day = new(2024, 5, 6, 9, 0, 0, TimeSpan.FromHours(2));
 
     [Fact]
     public async Task MergeMovesNewTagActivitiesIntoTheServerTagTimelineAndDeletesTheSource()
     {
         var user = await CreateUserAsync(server);
-        var serverTags = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", "server", ("Project, Client", Day, TimeSpan.FromHours(1)));
-        var source = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", null, ("Project, Client", Day, TimeSpan.FromHours(1)), ("Other", Day.AddHours(2), TimeSpan.FromHours(1)));
+        var serverTags = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", "server", Activity(1, Day, TimeSpan.FromHours(1), "name", "Project, Client"));
+        var source = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", null,
+            Activity(1, Day, TimeSpan.FromHours(1), "name", "Project, Client"), Activity(2, Day.AddHours(2), TimeSpan.FromHours(1), "name", "Other"));
         var applications = await CreateTimelineAsync(server, user.UserId, "ManicTime/Applications", null);
 
         var listed = await Client(user.Username, UserPassword).GetFromJsonAsync<TimelineViewModelRow[]>("ui-api/my-timelines");

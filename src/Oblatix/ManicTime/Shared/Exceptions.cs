@@ -9,3 +9,8 @@ public class NotFoundException(string message) : Exception(message);
 /// Answers 400: the operation is not allowed on the data as it is.
 /// </summary>
 public class OperationValidationException(string message) : Exception(message);
+
+/// <summary>
+/// Answers 400: an argument of the request is not valid.
+/// </summary>
+public class ArgumentValidationException(string message) : Exception(message);
