@@ -5,9 +5,19 @@ using MySqlConnector;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Core.Database;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.UiHandlers;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -41,6 +51,17 @@ containerBuilder.RegisterType<AuthorizationTokenAccessor>().As<IAuthorizationTok
 containerBuilder.RegisterType<FileSystemXmlRepository>().AsSelf();
 containerBuilder.RegisterType<ClientSettingsProvider>().AsSelf().SingleInstance();
 containerBuilder.RegisterModule<UpdaterRegistrationModule>();
+containerBuilder.RegisterType<TimelineService>().As<ITimelineService>();
+containerBuilder.RegisterType<ChangeLogDatabase>().AsSelf();
+containerBuilder.RegisterType<TimelineLockService>().AsSelf().SingleInstance();
+containerBuilder.RegisterType<ServerTagTimelineService>().AsSelf();
+containerBuilder.RegisterType<TagImportService>().AsSelf();
+containerBuilder.RegisterType<ErrorHelper>().AsSelf();
+containerBuilder.RegisterModule<MyTimelinesModule>();
+containerBuilder.RegisterType<Mediator>().As<IMediator>();
+containerBuilder.Register(_ => new RequestTypeCache(typeof(Program).Assembly)).AsSelf().SingleInstance();
+containerBuilder.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
+containerBuilder.RegisterUiHandlers();
 var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
 if (authenticationType == "ManicTime")
 {
@@ -90,6 +111,7 @@ app.Use(async (context, next) =>
 });
 app.UseRouting();
 app.UseAuthentication();
+app.UseUi();
 app.UseAuthorization();
 app.MapControllers();
 app.ConfigureAppInsights();
@@ -98,7 +120,8 @@ app.Run();
 static int? StatusOf(Exception exception) => exception switch
 {
     NotAuthorizedException => StatusCodes.Status403Forbidden,
-    System.ComponentModel.DataAnnotations.ValidationException => StatusCodes.Status400BadRequest,
+    NotFoundException => StatusCodes.Status404NotFound,
+    OperationValidationException or ArgumentValidationException => StatusCodes.Status400BadRequest,
     _ => null,
 };
 

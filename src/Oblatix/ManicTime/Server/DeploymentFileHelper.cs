@@ -1,4 +1,4 @@
-using System.ComponentModel.DataAnnotations;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
 
@@ -43,18 +43,18 @@ public static class DeploymentFileHelper
     }
 
     /// <summary>
-    /// Throws ValidationException unless the server URL is an absolute http(s) address and every
+    /// Throws OperationValidationException unless the server URL is an absolute http(s) address and every
     /// scheduled day is a weekday number (0 to 6).
     /// </summary>
     public static void Validate(JsonDeploymentFile file)
     {
         if (file.Server != null && !(Uri.TryCreate(file.Server.Url, UriKind.Absolute, out var url) && (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)))
         {
-            throw new ValidationException($"Server URL '{file.Server.Url}' is not an http or https address.");
+            throw new OperationValidationException($"Server URL '{file.Server.Url}' is not an http or https address.");
         }
         if (file.Tracking.Schedule?.Days.Any(d => d.DayOfWeek is < 0 or > 6) == true)
         {
-            throw new ValidationException("Scheduled days must be weekday numbers from 0 to 6.");
+            throw new OperationValidationException("Scheduled days must be weekday numbers from 0 to 6.");
         }
     }
 }
