@@ -7,6 +7,12 @@ using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Core.Database;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Ui;
@@ -14,10 +20,13 @@ using Oblatix.ManicTime.Server.UiHandlers;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -62,6 +71,15 @@ containerBuilder.RegisterType<Mediator>().As<IMediator>();
 containerBuilder.Register(_ => new RequestTypeCache(typeof(Program).Assembly)).AsSelf().SingleInstance();
 containerBuilder.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
 containerBuilder.RegisterUiHandlers();
+containerBuilder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
+containerBuilder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().ExternallyOwned();
+containerBuilder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+containerBuilder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>();
+containerBuilder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>();
+containerBuilder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>();
+containerBuilder.RegisterType<UserPermissionsService>().As<IUserPermissionsService>();
+containerBuilder.RegisterTypes(typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase),
+    typeof(TagCombinationListDatabase), typeof(NotificationService), typeof(ScreenshotsDiagnosticsService), typeof(AssignmentUpdaterFactory)).AsSelf();
 var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
 if (authenticationType == "ManicTime")
 {
@@ -84,15 +102,17 @@ builder.Services.AddAutofacKeyManagement(container);
 
 app = builder.Build();
 
-// The administrator of the first start, made when the users table is empty.
+// The administrator of the first start, invited and activated when the users table is empty.
 var userDatabase = app.Services.GetRequiredService<IUserDatabase>();
 if ((await userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, default)).Length == 0)
 {
     var email = configuration["Administrator:Email"];
-    var administrator = await userDatabase.SaveAsync(ServerUser.CreateNew(UserType.ManicTimeUser, email.ToLowerInvariant(), email, email,
-        app.Services.GetRequiredService<PasswordHasher>().HashPassword(configuration["Administrator:Password"]),
-        TripleDesCipher.Encrypt(app.Services.GetRequiredService<TokenGenerator>().Generate()),
-        TripleDesCipher.Encrypt(app.Services.GetRequiredService<TokenGenerator>().Generate())), default);
+    var userService = app.Services.GetRequiredService<UserService>();
+    var tokenGenerator = app.Services.GetRequiredService<TokenGenerator>();
+    var lockSecret = tokenGenerator.Generate();
+    await userService.CreateUserAsync(new ManicTimeUser(email, email, lockSecret: lockSecret), default);
+    var administrator = await userService.UnlockUserAsync(new ManicTimeUser(email, email, configuration["Administrator:Password"],
+        tokenGenerator.Generate(), tokenGenerator.Generate(), lockSecret), default);
     await app.Services.GetRequiredService<ServerRoleDatabase>().AddUserToRoleAsync(administrator.UserId, ServerRoleDatabase.Administrators, default);
 }
 

@@ -18,4 +18,9 @@ public class ServerRoleDatabase(ManicTimeDbConnection db)
     {
         return db.ExecuteAsync("INSERT IGNORE INTO ServerRoleMembers (RoleName, UserId) VALUES (@role, @id)", cancellationToken, ("@role", roleName), ("@id", userId));
     }
+
+    public Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken)
+    {
+        return db.ExecuteAsync("DELETE FROM ServerRoleMembers WHERE UserId = @id", cancellationToken, ("@id", userId));
+    }
 }

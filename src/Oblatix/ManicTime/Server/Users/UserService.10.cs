@@ -9,12 +9,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.LegacyTimelines;
-using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.TaskResults;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users

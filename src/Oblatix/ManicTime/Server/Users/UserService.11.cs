@@ -16,7 +16,7 @@ namespace Oblatix.ManicTime.Server.Users
             // stops the remaining updates.
             foreach (var user in users)
             {
-                await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+                await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -32,7 +32,7 @@ public partial class UserService(
 
 	public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
 	{
-		var usersParameters = UsersWriterParameters.DeactivateUserFor(serverUser.Id);
+		var usersParameters = UsersWriterParameters.DeactivateUserFor(serverUser.UserId);
 
 		await UpdateTableAndInvalidateCache(usersParameters, cancellationToken);
 
@@ -42,15 +42,6 @@ public partial class UserService(
 		{
 			Deleted = true,
 		};
-	}
-
-	public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-	{
-		// A null password removes the stored password. The user record itself is left in place.
-		var usersWriterParameters = UsersWriterParameters.SetPasswordFor(manicTimeUser.Id, null);
-
-		var user = await UpdateTableAndInvalidateCache(usersWriterParameters, cancellationToken);
-		return user;
 	}
 
 	public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default) => await IsUserCountBelowLicenseLimitInternalAsync(false, cancellationToken);
@@ -86,45 +77,12 @@ public partial class UserService(
 		return result;
 	}
 
-	public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-	{
-		var usersWriterParameters = UsersWriterParameters.ResetPasswordFor(manicTimeUser.Id);
-
-		var user = await UpdateTableAndInvalidateCache(usersWriterParameters, cancellationToken);
-		return user;
-	}
-
-	public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-	{
-		// Clears the password, resets the user's token and clears the user's settings in a single
-		// write. Plain ResetPasswordAsync only marks the password for reset.
-		var usersWriterParameters = UsersWriterParameters.SetPasswordFor(manicTimeUser.Id, null).WithResetUserTokenFlag().WithClearUserSettingsFlag();
-
-		var user = await UpdateTableAndInvalidateCache(usersWriterParameters, cancellationToken);
-
-		return user;
-	}
-
-	public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-	{
-		var usersParameters = UsersWriterParameters.SetEmailFor(userId, email);
-
-		await UpdateTableAndInvalidateCache(usersParameters, cancellationToken);
-	}
-
-	public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-	{
-		var usersParameters = UsersWriterParameters.SetMailErrorFor(userId, mailError);
-		await UpdateTableAndInvalidateCache(usersParameters, cancellationToken);
-	}
-
 	public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
 	{
 		using var connection = lifetimeScope.Resolve<ManicTimeDbConnection>();
 
-		// The cast picks the asynchronous overload of ExecuteWithTransaction. The call is not
-		// awaited, so this method may return before the delete has finished.
-		connection.ExecuteWithTransaction((Func<IDbCommand, CancellationToken, Task>)(async (command, cancellationToken) =>
+		// The cast picks the asynchronous overload of ExecuteWithTransaction.
+		await connection.ExecuteWithTransaction((Func<IDbCommand, CancellationToken, Task>)(async (command, cancellationToken) =>
 		{
 			command.CommandText = "DELETE FROM PasswordResets WHERE Expires <= @now";
 
@@ -135,22 +93,10 @@ public partial class UserService(
 		}), cancellationToken);
 	}
 
-	/// <summary>
-	/// The steps run one after another, each in its own transaction. If a later step fails, the
-	/// earlier deletions are not undone.
-	/// </summary>
-	private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
-	{
-		await DeleteCustomWorkTimeSettingsAsync(user.Id, cancellationToken);
-		await DeleteBreaksAsync(user.Id, cancellationToken);
-		await DeleteUserTimelinesAsync(user.Id, cancellationToken);
-		await UpsertInResetTable(user.Id, cancellationToken);
-	}
-
 	private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
 	{
 		using var connection = lifetimeScope.Resolve<ManicTimeDbConnection>();
-		connection.ExecuteWithTransaction(async (command, cancellationToken) =>
+		await connection.ExecuteWithTransaction(async (command, cancellationToken) =>
 		{
 			command.CommandText = @"DELETE FROM WorkingTimes Where UserId = @userId";
 
@@ -164,7 +110,7 @@ public partial class UserService(
 	{
 		using var connection = lifetimeScope.Resolve<ManicTimeDbConnection>();
 
-		connection.ExecuteWithTransaction(async (command, cancellationToken) =>
+		await connection.ExecuteWithTransaction(async (command, cancellationToken) =>
 		{
 			// Group and tag mappings are removed before the orphan sweeps below, because those
 			// sweeps keep any group, tag combination or tag that is still referenced by a mapping.
@@ -221,7 +167,7 @@ public partial class UserService(
 
 		if (userPrincipal is not null)
 		{
-			var parameters = UsersWriterParameters.SetDisplayNameFor(user.Id, userPrincipal.DisplayName);
+			var parameters = UsersWriterParameters.SetDisplayNameFor(user.UserId, userPrincipal.DisplayName);
 			await UpdateTableAndInvalidateCache(parameters, cancellationToken);
 		}
 	}

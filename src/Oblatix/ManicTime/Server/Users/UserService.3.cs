@@ -1,13 +1,9 @@
 using System.Security;
 using Autofac.Features.Indexed;
-using Oblatix.ManicTime.Server.ProductivityAndCategories;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Data;
-using Oblatix.ManicTime.Shared.Gaps;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Snapshots;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -38,7 +34,7 @@ public partial class UserService : IUserService
             throw new UserNotFoundException();
         }
 
-        user = user.Update(email, user.Name, email);
+        user = user.Update(email, user.DisplayName, email);
         if (user.Password != null)
         {
             // Re-generate tokens that are protected until this moment (change email)

@@ -1,8 +1,6 @@
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Diagnostics;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -24,13 +22,6 @@ public partial class UserService : IUserService
       user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
       await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
     }
-  }
-
-  private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-  {
-    var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(i => i.UserId == userId);
-    foreach (var timeline in timelines)
-      await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", cancellationToken: cancellationToken).ConfigureAwait(false);
   }
 
   private async Task DeleteWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)

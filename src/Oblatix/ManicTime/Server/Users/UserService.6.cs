@@ -1,13 +1,9 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
-using Oblatix.ManicTime.Server.Configurations.LicenseData;
-using Oblatix.ManicTime.Server.Metrics;
-using Oblatix.ManicTime.Server.UnitOfWork.Caching;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Users;
 #pragma warning disable CS0169 
 #pragma warning disable CS0649 
-using Oblatix.ManicTime.Shared.I18N.MachineTranslation;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -15,25 +11,11 @@ namespace Oblatix.ManicTime.Server.Users
 
     public partial class UserService : IUserService
     {
-		public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(GetOrCreateUsersAsync)}");
-
-            var serverUsers = new List<ServerUser>();
-            foreach (var user in userSources)
-            {
-                var result = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-                serverUsers.Add(result.ServerUser);
-            }
-
-            return serverUsers.ToArray();
-        }
-
 		public async Task<bool> NewUsersRestrictionReachedAsync(CancellationToken cancellationToken)
 		{
-			var license = _licenseReader.GetLicenseData();
+			var license = _licenseReader.GetStatus();
 			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
-			return users.Length < (license?.TimelinesCount ?? 1);
+			return users.Length >= (license?.Terms.MaxUsers ?? 1);
 		}
 
 		public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)

@@ -1,21 +1,9 @@
 using Oblatix.ManicTime.Server.AppSettings;
-using Oblatix.ManicTime.Server.Authentication;
-using Oblatix.ManicTime.Server.Authentication.AD;
-using Oblatix.ManicTime.Server.Authentication.Jwt;
-using Oblatix.ManicTime.Server.Integrations;
-using Oblatix.ManicTime.Server.Integrations.Imports;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Server.ProductivityAndCategories.TagCombination.Lists;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.UserDatabase;
-using Oblatix.ManicTime.Server.Security.Validation;
-using Oblatix.ManicTime.Server.Server;
-using Oblatix.ManicTime.Server.WorkTime.Settings;
-using Oblatix.ManicTime.Server.WorkTime.Settings.Custom;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.WorkTime.Settings;
 using Oblatix.ManicTime.Shared.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -24,7 +12,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using Oblatix.ManicTime.Server.Temp;
 using Oblatix.ManicTime.Server.Notifications;
 using Microsoft.Extensions.Logging;
 
@@ -86,6 +73,7 @@ public partial class UserService : IUserService
         }
 
         await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 

@@ -9,7 +9,7 @@ public partial class UserService : IUserService
 	{
 		using var _ = Profiler.Task( $"{nameof(UserService)}.{nameof(RenameDuplicateUsernames)}" );
 
-		var users = await _userDatabase.GetAllUsersAsync( cancellationToken ).ConfigureAwait( false );
+		var users = await _userDatabase.GetAllAsync( cancellationToken ).ConfigureAwait( false );
 		var duplicatedUsernames = users
 			.Where( user => user.UserType == UserType.ManicTimeUser )
 			.GroupBy( user => user.Username, StringComparer.OrdinalIgnoreCase )
@@ -23,7 +23,7 @@ public partial class UserService : IUserService
 				: null;
 
 			var activeUser = windowsUser != null
-				? usersWithSameUsername.SingleOrDefault( u => u.UserKey == windowsUser ) ?? usersWithSameUsername[0]
+				? usersWithSameUsername.SingleOrDefault( u => u.UserKey == windowsUser.UserKey ) ?? usersWithSameUsername[0]
 				: usersWithSameUsername[0];
 
 			int temporaryUsernameSuffix = 0;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Dollhouse;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
@@ -12,18 +11,11 @@ using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.ImportSources.ActiveDirectory;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Server.Reporting;
 using Oblatix.ManicTime.Server.Screenshots;
-using Oblatix.ManicTime.Server.Screenshots.Settings;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.ServerRoles;
-using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.LegacySettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Cqrs;
-using Oblatix.ManicTime.Shared.DataAccess;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -63,7 +55,8 @@ namespace Oblatix.ManicTime.Server.Users
             IWindowsUserFinder windowsUserFinder,
             ITimelineService timelineService, PasswordHasher passwordHasher,
             ScreenshotsDiagnosticsService screenshotsDiagnosticsService, GlobalAppSettings globalAppSettings,
-            ILogger<UserService> logger, TokenGenerator tokenGenerator, IUserContextScopeFactory userContextScopeFactory, IMultitenancySettings multitenancySettings, NotificationService notificationService, IServiceProvider serviceProvider, TagCombinationListDatabase tagCombinationListDatabase, AnnualLeaveDatabase annualLeaveDatabase, AssignmentUpdaterFactory assignmentUpdaterFactory)
+            ILogger<UserService> logger, TokenGenerator tokenGenerator, IUserContextScopeFactory userContextScopeFactory, IMultitenancySettings multitenancySettings, NotificationService notificationService, IServiceProvider serviceProvider, TagCombinationListDatabase tagCombinationListDatabase, AnnualLeaveDatabase annualLeaveDatabase, AssignmentUpdaterFactory assignmentUpdaterFactory,
+            Autofac.ILifetimeScope lifetimeScope) : this(lifetimeScope)
         {
             _userDatabase = userDatabase;
             _serverRoleDatabase = serverRoleDatabase;
@@ -99,29 +92,6 @@ namespace Oblatix.ManicTime.Server.Users
             TaskWithExceptionsLoggingContinuation(Task.Run(() => _assignmentUpdaterFactory.GetOrCreate(userId).ForceUpdate(cancellationToken), cancellationToken), cancellationToken);
         }
 
-        /// <summary>
-        /// Clears references for every user already marked deleted, then removes those users. The
-        /// final removal waits until every per-user cleanup has finished, so no references remain
-        /// to rows that are gone.
-        /// </summary>
-        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-        {
-            IReadOnlyList<ServerUser> allDeletedUsers = await _userDatabase.GetAllDeletedUsersAsync(cancellationToken);
-
-            List<Task> tasks = new List<Task>();
-
-            foreach (ServerUser deletedUser in allDeletedUsers)
-            {
-                tasks.Add(RemoveAllUserReferencesAsync(deletedUser.UserId, cancellationToken));
-            }
-
-            // Cleanups for different users run concurrently; if any one throws, WhenAll throws and
-            // the deleted users are not removed, so the whole pass can be rerun.
-            await Task.WhenAll(tasks);
-
-            await _userDatabase.RemoveAllDeletedUsersAsync(cancellationToken);
-        }
-
         [SupportedOSPlatform("windows")]
         public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
         {
@@ -149,7 +119,7 @@ namespace Oblatix.ManicTime.Server.Users
         [SupportedOSPlatform("windows")]
         public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
         {
-            foreach (IGrouping<string, ServerUser> usersGrouping in (await _userDatabase.GetAllAsync(cancellationToken)).GroupBy(user => user.Name))
+            foreach (IGrouping<string, ServerUser> usersGrouping in (await _userDatabase.GetAllAsync(cancellationToken)).GroupBy(user => user.DisplayName))
             {
                 if (usersGrouping.Count() == 1)
                 {
@@ -224,9 +194,9 @@ namespace Oblatix.ManicTime.Server.Users
                 // Sanity check for a fresh database: if the only user has an ID of 1000 or more,
                 // the identity sequence was not reset with the data, so this throws rather than
                 // carrying on.
-                if (await _userDatabase.GetUsersCountAsync(cancellationToken) == 1 && user.Id.GetValueOrDefault() >= 1000)
+                if (await _userDatabase.GetUsersCountAsync(cancellationToken) == 1 && user.UserId >= 1000)
                 {
-                    throw new InvalidOperationException($"Invalid initial user ID {user.Id}, possibly leftover data after factory reset");
+                    throw new InvalidOperationException($"Invalid initial user ID {user.UserId}, possibly leftover data after factory reset");
                 }
 
                 if (userCreated)
@@ -235,7 +205,7 @@ namespace Oblatix.ManicTime.Server.Users
                     // send never delays or fails sign-in. Exceptions from that task are not
                     // observed here.
                     _ = _notificationService.SendWelcomeMessageForNewUsersAsync(new[] { user }, cancellationToken,
-                        /*Very small sampling of users*/ bypassLimits: user.Name.Length <= 3 || (user.Name.Length % 7) == 0,
+                        /*Very small sampling of users*/ bypassLimits: user.DisplayName.Length <= 3 || (user.DisplayName.Length % 7) == 0,
                         resetIfAlreadySent: false);
                 }
 
@@ -248,7 +218,7 @@ namespace Oblatix.ManicTime.Server.Users
                 {
                     // Treat the Dollhouse license server not being active as no license, may be reported as such
 
-                    _logger.LogWarning($"License server was inactive for user {user.Name} ({user.Id}). Marking user as skipped in license and allowing access.");
+                    _logger.LogWarning($"License server was inactive for user {user.DisplayName} ({user.UserId}). Marking user as skipped in license and allowing access.");
                     return new GetOrCreateUserResult(GetOrCreateUserOperationResult.Success, user, null);
                 }
 
@@ -271,73 +241,6 @@ namespace Oblatix.ManicTime.Server.Users
                 ILegacyUserIdentifierUserSource l => "user identifier:" + l.UserIdentifier,
                 _ => null
             };
-        }
-
-        public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            ServerUser user = await _userDatabase.GetAsync(userSource, cancellationToken);
-
-            return user;
-        }
-
-        public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-        {
-            ServerUser user = await _userDatabase.AddUserAsync(manicTimeUser, cancellationToken);
-
-            return user;
-        }
-
-        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            // A non-password source passes an empty username, so no account matches and the call
-            // changes nothing.
-            await _userDatabase.UnlockAsync((user as IPasswordAuthenticatedUserSource)?.Username ?? "", cancellationToken);
-            // This will also unlock in the case of lockout, for a disabled or non password user it should be a no-op
-
-            return await _userDatabase.GetAsync(user, cancellationToken);
-        }
-
-        public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            // Only password-authenticated users can be locked; for any other source this just
-            // returns the current user. DateTime.MaxValue makes the lock effectively permanent
-            // until UnlockUserAsync is called.
-            if (!string.IsNullOrEmpty((user as IPasswordAuthenticatedUserSource)?.Username))
-            {
-                await _userDatabase.LockUntilAsync((user as IPasswordAuthenticatedUserSource)!.Username, DateTime.MaxValue,
-                    cancellationToken);
-            }
-
-            return await _userDatabase.GetAsync(user, cancellationToken);
-        }
-
-        /// <summary>
-        /// A null primaryTeamId is passed through unchanged to the database. The user is read back
-        /// after the update so the result reflects the stored state.
-        /// </summary>
-        public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-        {
-            await _userDatabase.SetUserPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-
-            ServerUser user = await _userDatabase.GetAsync(userId, cancellationToken);
-
-            return user;
-        }
-
-        /// <summary>
-        /// Each step removes one kind of data keyed by the user ID, both the user's membership in
-        /// teams and roles and roles granted to the user.
-        /// </summary>
-        private async Task RemoveAllUserReferencesAsync(int deletedUserId, CancellationToken cancellationToken)
-        {
-            await _teamDatabase.RemoveUserFromAllTeamsAsync(deletedUserId, cancellationToken);
-            await _serverRoleDatabase.RemoveUserFromAllRolesAsync(deletedUserId, cancellationToken);
-            await _serverRoleDatabase.RemoveAllRolesFromUserAsync(deletedUserId, cancellationToken);
-            await _leaveService.DeleteAllLeaveForUser(deletedUserId, cancellationToken);
-            await _leaveTypeDatabase.RemoveLeaveTypesFromUserAsync(deletedUserId, cancellationToken);
-            await _tagCombinationListDatabase.RemoveAllUserDataAsync(deletedUserId, cancellationToken);
-            await _userDatabase.RemoveUserFromAllExportWatchersAsync(deletedUserId, cancellationToken);
-            await _annualLeaveDatabase.RemoveAllDataOfUserAsync(deletedUserId, cancellationToken);
         }
 
         /// <summary>

@@ -14,13 +14,14 @@ namespace Oblatix.ManicTime.Server.Users
     /// the optional delegate.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    public class WindowsUser : IUserSource
+    public class WindowsUser : IWindowsUserSource
     {
         private readonly Func<string, CancellationToken, Task<string>>? _getDisplayNameBySidAsync;
 
         public string UserType => "Windows";
         public string UserKey { get; }
         public string Username { get; }
+        public string Sid => UserKey;
 
         public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<string>>? getDisplayNameBySidAsync = null)
         {       

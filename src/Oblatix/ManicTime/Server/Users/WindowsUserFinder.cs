@@ -3,6 +3,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Plugins.ImportSources.ActiveDirectory;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Windows;
 using ContextType = System.DirectoryServices.AccountManagement.ContextType;
@@ -18,11 +19,11 @@ public class WindowsUserFinder : IWindowsUserFinder
             ? username
             : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
 
-        var ntAccount = new NTAccount(userAccountName);
-        // Any SystemException from translating the name gives null instead of an error, including
-        // an account that cannot be mapped.
+        // Any SystemException from reading or translating the name gives null instead of an error,
+        // including an account that cannot be mapped.
         try
         {
+            var ntAccount = new NTAccount(userAccountName);
             return FindByIdentityReference(ntAccount.Translate(typeof(SecurityIdentifier)));
         }
         catch (SystemException)
@@ -36,6 +37,34 @@ public class WindowsUserFinder : IWindowsUserFinder
     {
         // The SecurityIdentifier constructor throws for a string that is not a valid SID.
         return FindByIdentityReference(new SecurityIdentifier(securityIdentifier));
+    }
+
+    /// <summary>
+    /// Looks the user up in the domain by its SID; null when it is not found or the directory
+    /// cannot be reached.
+    /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public Task<ActiveDirectoryUserInfo?> TryFindUser(string securityIdentifier, CancellationToken cancellationToken)
+    {
+        return Task.Run(() =>
+            {
+                try
+                {
+                    using var context = new PrincipalContext(ContextType.Domain);
+                    var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.Sid, securityIdentifier);
+                    return userPrincipal == null ? null : new ActiveDirectoryUserInfo(context.Name, new Dictionary<ADAttribute, string>
+                    {
+                        [ADAttribute.SamAccountName] = userPrincipal.SamAccountName,
+                        [ADAttribute.UserPrincipalName] = userPrincipal.UserPrincipalName,
+                    });
+                }
+                catch (Exception e)
+                {
+                    ApplicationLog.WriteError(e);
+                    return null;
+                }
+            },
+            cancellationToken);
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]

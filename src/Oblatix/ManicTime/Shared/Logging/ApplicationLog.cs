@@ -9,4 +9,9 @@ public static class ApplicationLog
     {
         Console.Error.WriteLine(exception);
     }
+
+    public static void WriteInfo(string message)
+    {
+        Console.Error.WriteLine(message);
+    }
 }

@@ -12,4 +12,31 @@ public interface IUserDatabase
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
 
     Task DeleteAsync(int userId, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Marks the user as deleted; RemoveAllDeletedUserReferencesAsync removes it later.
+    /// </summary>
+    Task DeleteUserAsync(int userId, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Finds the user of the source, or adds it when the source may add users (any but a
+    /// ManicTime user, who is only invited); true when it was added.
+    /// </summary>
+    Task<(bool Created, ServerUser User)> GetOrAddUserAsync(IUserSource userSource, CancellationToken cancellationToken);
+
+    async Task<ServerUser> GetUserAsync(int userId, CancellationToken cancellationToken) =>
+        (await GetUsersAsync(cancellationToken, userId)).SingleOrDefault();
+
+    Task<ServerUser[]> GetAllAsync(CancellationToken cancellationToken) => GetAsync(UserDatabaseQuery.All, cancellationToken);
+
+    async Task<int> GetUsersCountAsync(CancellationToken cancellationToken) => (await GetAllAsync(cancellationToken)).Length;
+
+    /// <summary>
+    /// Null values keep what is stored.
+    /// </summary>
+    async Task UpdateBasicUserDataAsync(int userId, string username, string userKey, string displayName, CancellationToken cancellationToken)
+    {
+        var user = await GetUserAsync(userId, cancellationToken);
+        await SaveAsync(user.Update(username ?? user.Username, displayName ?? user.DisplayName, userKey ?? user.UserKey), cancellationToken);
+    }
 }

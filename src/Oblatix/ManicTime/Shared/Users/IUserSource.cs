@@ -18,3 +18,18 @@ public static class UserType
 {
     public const string ManicTimeUser = "ManicTime";
 }
+
+public interface IWindowsUserSource : IUserSource
+{
+    string Sid { get; }
+}
+
+public interface ILegacyAccessTokenUserSource : IUserSource
+{
+    string AccessToken { get; }
+}
+
+public interface ILegacyUserIdentifierUserSource : IUserSource
+{
+    string UserIdentifier { get; }
+}

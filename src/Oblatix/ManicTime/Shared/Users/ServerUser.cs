@@ -21,6 +21,8 @@ public record ServerUser
     public bool IsDisabled { get; init; }
     public bool Deleted { get; init; }
 
+    public IUserSource UserSource => UserType == "Windows" ? new Server.Users.WindowsUser(UserKey, Username) : null;
+
     public static ServerUser CreateNew(string userType, string userKey, string username, string displayName,
         string password = null, string token = null, string cookieSecret = null, string lockSecret = null,
         int accessLevel = 1, int? primaryTeamId = null)

@@ -79,6 +79,23 @@ public class UserDatabase(ManicTimeDbConnection db) : IUserDatabase
         await db.ExecuteAsync("DELETE FROM PasswordResets WHERE UserId = @id; DELETE FROM Users WHERE UserId = @id", cancellationToken, ("@id", userId));
     }
 
+    public Task DeleteUserAsync(int userId, CancellationToken cancellationToken)
+    {
+        return db.ExecuteAsync("UPDATE Users SET Deleted = 1 WHERE UserId = @id", cancellationToken, ("@id", userId));
+    }
+
+    public async Task<(bool Created, ServerUser User)> GetOrAddUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        var user = (await GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken)).SingleOrDefault();
+        if (user != null || userSource is ManicTimeUser)
+        {
+            return (false, user);
+        }
+        var details = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
+        var newUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", details?.Name ?? userSource.Username ?? "");
+        return (true, await SaveAsync(newUser, cancellationToken));
+    }
+
     private static ServerUser Read(DbDataReader r)
     {
         string S(string column) => r[column] as string;
