@@ -12,30 +12,10 @@ namespace Server.Tests;
 [Collection("server")]
 public class LicenseTests(ServerFixture server)
 {
-    public const string UserPassword = "User-123";
-
-    public static HttpClient Client(ServerFixture server, string username = SignInAndSettingsTests.AdminEmail, string password = SignInAndSettingsTests.AdminPassword)
-    {
-        var client = server.CreateClient();
-        client.DefaultRequestHeaders.Authorization = SignInAndSettingsTests.Basic(username, password);
-        return client;
-    }
-
-    /// <summary>
-    /// A new user with UiAccess only, signing in with UserPassword; its token is "token-" + email.
-    /// </summary>
-    public static async Task<string> CreateUserAsync(ServerFixture server)
-    {
-        var email = $"user-{Guid.NewGuid():N}@example.com";
-        await server.Services.GetRequiredService<IUserDatabase>().SaveAsync(ServerUser.CreateNew(UserType.ManicTimeUser, email, email, email,
-            server.Services.GetRequiredService<PasswordHasher>().HashPassword(UserPassword), "token-" + email), default);
-        return email;
-    }
-
     [Fact]
     public async Task TheViewIsTheTrialAndTheCheckRefusesEveryKey()
     {
-        var client = Client(server);
+        var client = server.Client();
         var view = JObject.Parse(await client.GetStringAsync("ui-api/license"));
         Assert.Equal(("trial", LicenseInfo.TrialMaxUsers), ((string)view["licenseType"], (int)view["quantity"]));
 
@@ -56,7 +36,7 @@ public class LicenseTests(ServerFixture server)
         }
         string Stored() => settings.GetSnapshotForGlobalScope().GetClientSettings().Global;
         var before = Stored();
-        var client = Client(server);
+        var client = server.Client();
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("ui-api/license")).StatusCode);
 
         Assert.True((await client.PostAsJsonAsync("ui-api/license", new { licenseType = "Trial" })).IsSuccessStatusCode);
@@ -71,7 +51,7 @@ public class LicenseTests(ServerFixture server)
     [Fact]
     public async Task AUserWithoutEditSettingsGetsNothingAndCannotSave()
     {
-        var client = Client(server, await CreateUserAsync(server), UserPassword);
+        var client = server.Client((await server.CreateUserAsync()).Username, ServerFixture.UserPassword);
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("ui-api/license")).StatusCode);
         Assert.Null((string)JObject.Parse(await client.GetStringAsync("ui-api/license/check?licenseName=a&licenseKey=b"))["errorMessage"]);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).StatusCode);

@@ -22,9 +22,9 @@ public class SetupTests(ServerFixture server)
     [Fact]
     public async Task TheTrackerFileCarriesServerPathsAndTheClientUsersTokenAndIsReadBack()
     {
-        var email = await LicenseTests.CreateUserAsync(server);
+        var email = (await server.CreateUserAsync()).Username;
         var url = $"http://{Guid.NewGuid():N}.example/";
-        var client = LicenseTests.Client(server);
+        var client = server.Client();
         var response = await client.PostAsync("ui-api/setup", Form(("serverUrl", $" {url} "), ("dataFolderOption", "custom"), ("dataFolder", @"D:\Data"), ("clientUsername", email.ToUpperInvariant())));
 
         Assert.Equal("ManicTimeTrackerSettings.json", response.Content.Headers.ContentDisposition?.FileName);
@@ -37,8 +37,8 @@ public class SetupTests(ServerFixture server)
     [Fact]
     public async Task CheckUserIsValidOnlyForAnExistingUnlockedUser()
     {
-        var email = await LicenseTests.CreateUserAsync(server);
-        var client = LicenseTests.Client(server);
+        var email = (await server.CreateUserAsync()).Username;
+        var client = server.Client();
         foreach (var (name, expected) in new[] { ("", "Invalid"), ("nobody-" + email, "Invalid"), (email, "Valid") })
         {
             Assert.Equal($"\"{expected}\"", await client.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + Uri.EscapeDataString(name)));
@@ -53,7 +53,7 @@ public class SetupTests(ServerFixture server)
     [Fact]
     public async Task TheLegacyFileIsUtf8XmlKeepsStoredPasswordsAndRefusesAnInvalidFile()
     {
-        var client = LicenseTests.Client(server);
+        var client = server.Client();
         var url = $"http://{Guid.NewGuid():N}.example/";
         (string, string)[] Fields(string serverUrl, string password, string clientPassword, params (string, string)[] more) =>
         [("licenseType", "license"), ("licenseName", " Holder "), ("licenseKey", "KEY-1"), ("serverUrl", serverUrl), ("publishTagTimeline", "true"),
@@ -85,7 +85,7 @@ public class SetupTests(ServerFixture server)
     [Fact]
     public async Task LegacyCheckUserNeedsADomainAndAnswersFalseWithoutOne()
     {
-        var client = LicenseTests.Client(server);
+        var client = server.Client();
         foreach (var name in new[] { "someone", @"CORP\someone" })
         {
             Assert.Equal("false", await client.GetStringAsync("ui-api/setup-obsolete/checkUser?clientPassword=x&updateClientPassword=true&clientUsername=" + Uri.EscapeDataString(name)));
@@ -95,7 +95,7 @@ public class SetupTests(ServerFixture server)
     [Fact]
     public async Task AUserWithoutCreateSetupIsForbidden()
     {
-        var client = LicenseTests.Client(server, await LicenseTests.CreateUserAsync(server), LicenseTests.UserPassword);
+        var client = server.Client((await server.CreateUserAsync()).Username, ServerFixture.UserPassword);
         foreach (var request in new Func<Task<HttpResponseMessage>>[] { () => client.GetAsync("ui-api/setup"), () => client.PostAsync("ui-api/setup", Form(("serverUrl", "http://x/"))),
             () => client.GetAsync("ui-api/setup-obsolete"), () => client.PostAsync("ui-api/setup-obsolete", Form(("serverUrl", "http://x/"))), () => client.GetAsync("ui-api/setup-obsolete/checkUser?clientUsername=a") })
         {

@@ -17,18 +17,6 @@ namespace Server.Tests;
 [Collection("server")]
 public class TimelineTests(ServerFixture server)
 {
-    public const string UserPassword = "User-Password-1";
-
-    /// <summary>
-    /// A new user without the administrator role (UiAccess only).
-    /// </summary>
-    public static async Task<ServerUser> CreateUserAsync(ServerFixture server)
-    {
-        var name = Guid.NewGuid() + "@example.com";
-        return await server.Services.GetRequiredService<IUserDatabase>().SaveAsync(ServerUser.CreateNew(UserType.ManicTimeUser, name, name, "Display " + name,
-            server.Services.GetRequiredService<PasswordHasher>().HashPassword(UserPassword)), default);
-    }
-
     public static Change Activity(int entityId, DateTimeOffset start, TimeSpan duration, string field, object value) =>
         new("Activity", entityId, EntityValues.CreateNonNullValues(new(field, value), ActivityTimeInterval.CreateValidOrNull(start, start + duration).CreateFieldValue()));
 
@@ -42,30 +30,23 @@ public class TimelineTests(ServerFixture server)
         return timeline;
     }
 
-    private HttpClient Client(string username, string password)
-    {
-        var client = server.CreateClient();
-        client.DefaultRequestHeaders.Authorization = SignInAndSettingsTests.Basic(username, password);
-        return client;
-    }
-
     public static readonly DateTimeOffset Day = new(2024, 5, 6, 9, 0, 0, TimeSpan.FromHours(2));
 
     [Fact]
     public async Task MergeMovesNewTagActivitiesIntoTheServerTagTimelineAndDeletesTheSource()
     {
-        var user = await CreateUserAsync(server);
+        var user = await server.CreateUserAsync();
         var serverTags = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", "server", Activity(1, Day, TimeSpan.FromHours(1), "name", "Project, Client"));
         var source = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", null,
             Activity(1, Day, TimeSpan.FromHours(1), "name", "Project, Client"), Activity(2, Day.AddHours(2), TimeSpan.FromHours(1), "name", "Other"));
         var applications = await CreateTimelineAsync(server, user.UserId, "ManicTime/Applications", null);
 
-        var listed = await Client(user.Username, UserPassword).GetFromJsonAsync<TimelineViewModelRow[]>("ui-api/my-timelines");
+        var listed = await server.Client(user.Username, ServerFixture.UserPassword).GetFromJsonAsync<TimelineViewModelRow[]>("ui-api/my-timelines");
         Assert.Equal(new[] { (serverTags.TimelineKey, false), (source.TimelineKey, true), (applications.TimelineKey, false) },
             listed.Select(t => (t.TimelineKey, t.CanMerge)));
         Assert.All(listed, t => Assert.Equal((user.Username, "Laptop"), (t.Username, t.DeviceDisplayName)));
 
-        var response = await Client(SignInAndSettingsTests.AdminEmail, SignInAndSettingsTests.AdminPassword).PostAsync($"ui-api/my-timelines/{source.TimelineKey}/merge", null);
+        var response = await server.Client().PostAsync($"ui-api/my-timelines/{source.TimelineKey}/merge", null);
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Null(await server.Services.GetRequiredService<ITimelineService>().GetTimelineAsync(source.TimelineKey, default));
@@ -78,14 +59,14 @@ public class TimelineTests(ServerFixture server)
     [Fact]
     public async Task MergeAnswersNotFoundBadRequestAndForbiddenAndDeletesNothing()
     {
-        var user = await CreateUserAsync(server);
+        var user = await server.CreateUserAsync();
         var serverTags = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", "server");
         var source = await CreateTimelineAsync(server, user.UserId, "ManicTime/Tags", null);
-        var admin = Client(SignInAndSettingsTests.AdminEmail, SignInAndSettingsTests.AdminPassword);
+        var admin = server.Client();
 
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync($"ui-api/my-timelines/{Guid.NewGuid()}/merge", null)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"ui-api/my-timelines/{serverTags.TimelineKey}/merge", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Client(user.Username, UserPassword).PostAsync($"ui-api/my-timelines/{source.TimelineKey}/merge", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client(user.Username, ServerFixture.UserPassword).PostAsync($"ui-api/my-timelines/{source.TimelineKey}/merge", null)).StatusCode);
         var timelines = server.Services.GetRequiredService<ITimelineService>();
         Assert.NotNull(await timelines.GetTimelineAsync(serverTags.TimelineKey, default));
         Assert.NotNull(await timelines.GetTimelineAsync(source.TimelineKey, default));
@@ -94,7 +75,7 @@ public class TimelineTests(ServerFixture server)
     [Fact]
     public async Task TimelineErrorMessageNamesKeyOwnerDeviceAndSchemaOrOnlyTheKey()
     {
-        var user = await CreateUserAsync(server);
+        var user = await server.CreateUserAsync();
         var timeline = await CreateTimelineAsync(server, user.UserId, "ManicTime/ComputerUsage", null);
         var errorHelper = server.Services.GetRequiredService<ErrorHelper>();
         var unknownKey = Guid.NewGuid().ToString();

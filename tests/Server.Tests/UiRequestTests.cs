@@ -18,16 +18,10 @@ public class UiRequestTests(ServerFixture server)
     private static Task<HttpResponseMessage> PostAsync(HttpClient client, string name, string body) =>
         client.PostAsync("ui-api/requests/" + name, new StringContent(body, Encoding.UTF8, "application/json"));
 
-    private static HttpClient SignedIn(HttpClient client, string username, string password)
-    {
-        client.DefaultRequestHeaders.Authorization = SignInAndSettingsTests.Basic(username, password);
-        return client;
-    }
-
     [Fact]
     public async Task ReportRequestsAnswerTheUsersTotalsPerGroupAndPerDay()
     {
-        var user = await CreateUserAsync(server);
+        var user = await server.CreateUserAsync();
         await server.Services.GetRequiredService<ServerRoleDatabase>().AddUserToRoleAsync(user.UserId, ServerRoleDatabase.Administrators, default);
         var evening = Day.AddHours(14);
         await CreateTimelineAsync(server, user.UserId, "ManicTime/Applications", null,
@@ -37,7 +31,7 @@ public class UiRequestTests(ServerFixture server)
             Activity(5, Day.AddHours(-9.5), TimeSpan.FromHours(1), "groupId", 1), Activity(6, Day.AddDays(1), TimeSpan.FromHours(1), "groupId", 2));
         await CreateTimelineAsync(server, user.UserId, "ManicTime/ComputerUsage", null, Activity(1, Day, TimeSpan.FromHours(1), "isActive", true),
             Activity(2, Day.AddHours(1), TimeSpan.FromMinutes(30), "isActive", false), Activity(3, evening, TimeSpan.FromHours(2), "isActive", true));
-        var client = SignedIn(server.CreateClient(), user.Username, UserPassword);
+        var client = ServerFixture.SignedIn(server.CreateClient(), user.Username, ServerFixture.UserPassword);
 
         var categories = await PostAsync(client, "CategoriesRequest", """{"from":"2024-05-06","to":"2024-05-06"}""");
         Assert.Equal("application/x-ndjson", categories.Content.Headers.ContentType.MediaType);
@@ -54,14 +48,14 @@ public class UiRequestTests(ServerFixture server)
         using var factory = server.WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
             services.AddSingleton(new RequestTypeCache(typeof(Program).Assembly, typeof(PlainRequest).Assembly))));
         Assert.NotNull(factory.Services.GetRequiredService<RequestTypeCache>().GetType(nameof(PlainRequest)));
-        var admin = SignedIn(factory.CreateClient(), SignInAndSettingsTests.AdminEmail, SignInAndSettingsTests.AdminPassword);
-        var user = await CreateUserAsync(server);
+        var admin = ServerFixture.SignedIn(factory.CreateClient(), SignInAndSettingsTests.AdminEmail, SignInAndSettingsTests.AdminPassword);
+        var user = await server.CreateUserAsync();
         var range = """{"from":"2024-05-06","to":"2024-05-06"}""";
 
         Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(admin, "NoSuchRequest" + Guid.NewGuid().ToString("N"), range)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(admin, nameof(PlainRequest), "{}")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(factory.CreateClient(), "CategoriesRequest", range)).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await PostAsync(SignedIn(factory.CreateClient(), user.Username, UserPassword), "CategoriesRequest", range)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await PostAsync(ServerFixture.SignedIn(factory.CreateClient(), user.Username, ServerFixture.UserPassword), "CategoriesRequest", range)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await PostAsync(admin, "ProductivityRequest", "null")).StatusCode);
     }
 }

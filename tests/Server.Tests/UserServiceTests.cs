@@ -30,7 +30,7 @@ public class UserServiceTests(ServerFixture server)
     }
 
     private async Task<HttpStatusCode> SignInAsync(string email, string password) =>
-        (await LicenseTests.Client(server, email, password).GetAsync("ui-api/my-timelines")).StatusCode;
+        (await server.Client(email, password).GetAsync("ui-api/my-timelines")).StatusCode;
 
     private async Task<long> CountAsync(string table, int userId) =>
         (await Db.QueryAsync($"SELECT COUNT(*) FROM {table} WHERE UserId = @id", r => r.GetInt64(0), default, ("@id", userId))).Single();
