@@ -7,7 +7,7 @@ public static class Profiler
     /// <summary>
     /// Times one task as a tracing activity, stopped when the result is disposed.
     /// </summary>
-    public static IDisposable Task(string name, object data = null)
+    public static IDisposable Task(string name)
     {
         return new Activity(name).Start();
     }

@@ -9,7 +9,6 @@ namespace Oblatix.ManicTime.Shared.Users;
 public class ManicTimeUser(string username, string displayName = null, string password = null, string token = null,
     string cookieSecret = null, string lockSecret = null, string passwordResetSecret = null) : IUserSource
 {
-    public int Id { get; init; }
     public string UserType => Users.UserType.ManicTimeUser;
     public string UserKey => Username?.ToLowerInvariant();
     public string Username { get; } = username;
