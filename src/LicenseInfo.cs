@@ -1,5 +1,5 @@
 /// <summary>
-/// A licence key with the terms the licence server gave it. Empty is the trial: no key, and the
+/// A license key with the terms the license server gave it. Empty is the trial: no key, and the
 /// trial's user limit.
 /// </summary>
 internal record LicenseInfo(LicenseKey Key, LicenseTerms Terms)

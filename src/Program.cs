@@ -80,21 +80,14 @@ containerBuilder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFac
 containerBuilder.RegisterType<UserPermissionsService>().As<IUserPermissionsService>();
 containerBuilder.RegisterTypes(typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase),
     typeof(TagCombinationListDatabase), typeof(NotificationService), typeof(ScreenshotsDiagnosticsService), typeof(AssignmentUpdaterFactory)).AsSelf();
-var authenticationType = configuration["AuthenticationType"] ?? "ManicTime";
-if (authenticationType == "ManicTime")
-{
-    containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
-}
+containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
 var container = containerBuilder.Build();
 
 builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddControllers().AddNewtonsoftJson();
-var authentication = builder.Services.AddAuthentication(ManicTimeAuthenticationModule.Scheme);
-if (authenticationType == "ManicTime")
-{
-    authentication.AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationHandler>(ManicTimeAuthenticationModule.Scheme, null);
-}
+builder.Services.AddAuthentication(ManicTimeAuthenticationModule.Scheme)
+    .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationHandler>(ManicTimeAuthenticationModule.Scheme, null);
 builder.Services.AddAuthorization();
 builder.Services.AddApplicationInsightsTelemetry();
 builder.Services.Configure<AppInsightsSamplingSettings>(configuration.GetSection("AppInsightsSampling"));

@@ -1,15 +1,6 @@
 using System.Net;
 using System.Xml.Linq;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup;
-using Oblatix.ManicTime.Server.Core.Database;
-using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
 
@@ -43,11 +34,18 @@ public class SetupTests(ServerFixture server)
         {
             Assert.Equal($"\"{expected}\"", await client.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + Uri.EscapeDataString(name)));
         }
+    }
 
-        var windows = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["AuthenticationType"] = "Windows" }).Build();
-        var controller = new SetupController(new AuthorizationTokenAccessor(new HttpContextAccessor()), new GlobalAppSettings(server.Services.GetRequiredService<ManicTimeDbConnection>(), windows),
-            server.Services.GetRequiredService<IUserDatabase>(), NullLogger<SetupController>.Instance);
-        Assert.Equal(ClientValidStatus.Invalid, await controller.CheckUser(@"CORP\someone", "secret", false, default));
+    [Fact]
+    public async Task UnderWindowsAuthenticationTheClientPasswordIsStoredAndMaskedAndADomainUserIsChecked()
+    {
+        using var windows = server.WithWebHostBuilder(builder => builder.UseSetting("AuthenticationType", "Windows"));
+        var client = ServerFixture.SignedIn(windows.CreateClient(), SignInAndSettingsTests.AdminEmail, SignInAndSettingsTests.AdminPassword);
+        var response = await client.PostAsync("ui-api/setup", Form(("serverUrl", "http://x/"), ("clientUsername", @"CORP\someone"), ("updateClientPassword", "true"), ("clientPassword", "Secret-1")));
+        var file = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal((@"CORP\someone", "Secret-1"), ((string)file["server"]["username"], (string)file["server"]["password"]));
+        Assert.Equal("********", (string)JObject.Parse(await client.GetStringAsync("ui-api/setup"))["server"]["password"]);
+        Assert.Equal("\"Invalid\"", await client.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + Uri.EscapeDataString(@"CORP\someone")));
     }
 
     [Fact]

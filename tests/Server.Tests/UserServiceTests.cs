@@ -22,13 +22,6 @@ public class UserServiceTests(ServerFixture server)
 
     private static ManicTimeUser Activation(string email, string password, string lockSecret = "lock") => new(email, null, password, "token", "cookie", lockSecret);
 
-    private async Task<ServerUser> ActiveUserAsync(string password = "Pass-1")
-    {
-        var email = $"us-{Guid.NewGuid():N}@example.com";
-        await Users.CreateUserAsync(Invitation(email), default);
-        return await Users.UnlockUserAsync(Activation(email, password), default);
-    }
-
     private async Task<HttpStatusCode> SignInAsync(string email, string password) =>
         (await server.Client(email, password).GetAsync("ui-api/my-timelines")).StatusCode;
 
@@ -36,12 +29,12 @@ public class UserServiceTests(ServerFixture server)
         (await Db.QueryAsync($"SELECT COUNT(*) FROM {table} WHERE UserId = @id", r => r.GetInt64(0), default, ("@id", userId))).Single();
 
     [Fact]
-    public async Task InvitedUsersAreLockedUntilActivatedWithTheirLockSecret()
+    public async Task InvitedUsersAreLockedUntilActivatedAndOnlyActiveUsersSignIn()
     {
+        for (var i = 0; i < LicenseInfo.TrialMaxUsers; i++) await server.CreateUserAsync();
         var email = $"us-{Guid.NewGuid():N}@example.com";
-        var activeBefore = (await Database.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, default)).Length;
         var invited = await Users.CreateUserAsync(Invitation(email), default);
-        Assert.Equal(activeBefore >= LicenseInfo.TrialMaxUsers, invited.IsDisabled);
+        Assert.True(invited.IsDisabled);
         Assert.NotNull(invited.LockSecret);
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(email, "Pass-1"));
 
@@ -49,7 +42,12 @@ public class UserServiceTests(ServerFixture server)
         var active = await Users.UnlockUserAsync(Activation(email, "Pass-1"), default);
         Assert.Null(active.LockSecret);
         Assert.Equal("token", TripleDesCipher.Decrypt(active.Token));
-        Assert.Equal(HttpStatusCode.OK, await SignInAsync(email, "Pass-1"));
+        Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(email, "Pass-1"));
+
+        var user = await server.CreateUserAsync();
+        Assert.Equal(HttpStatusCode.OK, await SignInAsync(user.Username, ServerFixture.UserPassword));
+        Assert.True((await Users.DeactivateAsync(user, default)).Deleted);
+        Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(user.Username, ServerFixture.UserPassword));
 
         await Assert.ThrowsAsync<ArgumentException>(() => Users.CreateUserAsync(Invitation("not-an-email"), default));
         await Assert.ThrowsAsync<ArgumentException>(() => Users.CreateUserAsync(Invitation(email, lockSecret: null), default));
@@ -58,7 +56,7 @@ public class UserServiceTests(ServerFixture server)
     [Fact]
     public async Task LockAndPasswordResetsChangeWhoCanSignIn()
     {
-        var user = await ActiveUserAsync();
+        var user = await server.CreateUserAsync();
         var reset = new ManicTimeUser(user.Username, passwordResetSecret: "reset") { PasswordResetDate = DateTime.UtcNow };
         await Users.ForgetPasswordAsync(reset, default);
         Assert.Null(await Users.ResetPasswordAsync(new ManicTimeUser(user.Username, null, "Pass-2", "t", "c", passwordResetSecret: "other"), default));
@@ -81,7 +79,7 @@ public class UserServiceTests(ServerFixture server)
     [Fact]
     public async Task AccountChangesAreStored()
     {
-        var user = await ActiveUserAsync();
+        var user = await server.CreateUserAsync();
         var email = $"us-{Guid.NewGuid():N}@example.com";
         await Users.ChangeUserEmailAsync(user.UserId, email, default);
         var changed = await Database.GetUserAsync(user.UserId, default);
@@ -101,13 +99,11 @@ public class UserServiceTests(ServerFixture server)
         Assert.Equal(7, (await Users.SetPrimaryTeamAsync(user.UserId, 7, default)).PrimaryTeamId);
         Assert.Null(await Users.SetPrimaryTeamAsync(-1, 7, default));
 
-        Assert.True((await Users.DeactivateAsync(changed, default)).Deleted);
-        Assert.True((await Database.GetUserAsync(user.UserId, default)).IsDisabled);
     }
 
     private async Task<ServerUser> UserWithDataAsync()
     {
-        var user = await ActiveUserAsync();
+        var user = await server.CreateUserAsync();
         var id = user.UserId;
         await TimelineTests.CreateTimelineAsync(server, id, "ManicTime/Tags", null, TimelineTests.Activity(1, TimelineTests.Day, TimeSpan.FromHours(1), "name", "Tag"));
         await server.Services.GetRequiredService<ServerRoleDatabase>().AddUserToRoleAsync(id, ServerRoleDatabase.Administrators, default);
@@ -167,24 +163,19 @@ public class UserServiceTests(ServerFixture server)
         }
     }
 
-    private sealed class OutsideUser(string key) : IUserSource
-    {
-        public string UserType => "OpenIdConnect";
-        public string UserKey => key;
-        public string Username => key + "@sso";
-        public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) => Task.FromResult(new UserDetails(Username, "Outside " + key));
-    }
-
     [Fact]
-    public async Task OutsideUsersAreCreatedOnceWithWelcomeAndLeaveBalances()
+    public async Task WindowsUsersAreCreatedOnceArchivedBeyondTheLicenseAndRenamedWithWelcomeAndLeaveBalances()
     {
-        var source = new OutsideUser(Guid.NewGuid().ToString("N"));
-        var first = await Users.GetOrCreateUserAsync(source, default);
-        Assert.Equal(GetOrCreateUserOperationResult.Success, first.Result);
-        Assert.Equal("Outside " + source.UserKey, first.User.DisplayName);
-        var again = await Users.GetOrCreateUsersAsync([source, new OutsideUser(Guid.NewGuid().ToString("N"))], default);
-        Assert.Equal(first.User.UserId, again[0].UserId);
+        for (var i = 0; i < LicenseInfo.TrialMaxUsers; i++) await server.CreateUserAsync();
+        var sid = "S-1-5-21-" + Guid.NewGuid();
+        var first = await Users.GetOrCreateUserAsync(new WindowsUser(sid, @"DOMAIN\someone"), default);
+        Assert.Equal((GetOrCreateUserOperationResult.SkippedInLicense, true), (first.Result, first.User.IsDisabled));
+        await Database.SaveAsync(first.User with { IsDisabled = false }, default);
+        var source = new WindowsUser(sid, @"DOMAIN\renamed");
+        var again = await Users.GetOrCreateUsersAsync([source, new WindowsUser("S-1-5-21-" + Guid.NewGuid(), @"DOMAIN\other")], default);
+        Assert.Equal((first.User.UserId, @"DOMAIN\renamed"), (again[0].UserId, (await Database.GetUserAsync(first.User.UserId, default)).Username));
         Assert.NotEqual(first.User.UserId, again[1].UserId);
+        Assert.Equal(GetOrCreateUserOperationResult.Success, (await Users.GetOrCreateUserAsync(source, default)).Result);
         Assert.Equal(1, await CountAsync("AnnualLeaves", first.User.UserId));
         for (var i = 0; i < 50 && await CountAsync("Notifications", first.User.UserId) == 0; i++) await Task.Delay(100);
         Assert.Equal(1, await CountAsync("Notifications", first.User.UserId));
@@ -195,11 +186,11 @@ public class UserServiceTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task AllowedOperationsFollowTheCurrentUserTheUserTypeAndTheLicence()
+    public async Task AllowedOperationsFollowTheCurrentUserTheUserTypeAndTheLicense()
     {
-        for (var i = 0; i < LicenseInfo.TrialMaxUsers; i++) await ActiveUserAsync();
-        var current = await ActiveUserAsync();
-        var other = await ActiveUserAsync();
+        for (var i = 0; i < LicenseInfo.TrialMaxUsers; i++) await server.CreateUserAsync();
+        var current = await server.CreateUserAsync();
+        var other = await server.CreateUserAsync();
         var archived = await Database.SaveAsync(other.Archive(), default);
         var windows = await Database.SaveAsync(ServerUser.CreateNew("Windows", "S-1-5-21-" + Guid.NewGuid(), "DOMAIN\\x", "X"), default);
 

@@ -3,7 +3,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 namespace Oblatix.ManicTime.Server.Dollhouse;
 
 /// <summary>
-/// The licence status read from the licence server, with what was last seen of that server.
+/// The license status read from the license server, with what was last seen of that server.
 /// </summary>
 internal class DollhouseLicenseReader(GlobalAppSettings globalAppSettings, ClientSettingsProvider clientSettingsProvider)
     : LicenseStatusProvider(globalAppSettings, clientSettingsProvider)

@@ -19,7 +19,7 @@ public enum ServerUserOperation
 /// <summary>
 /// The operations allowed on one user: nothing on a deleted user; no delete or lock of oneself;
 /// password and e-mail changes only for ManicTime users under ManicTime authentication; an
-/// archived user is restored only while the licence has room.
+/// archived user is restored only while the license has room.
 /// </summary>
 public class UserAllowedOperationsBuilder(string authenticationType, int currentUserId, bool hasValidLicense)
 {

@@ -16,8 +16,8 @@ public partial class UserService
     }
 
     /// <summary>
-    /// True while the users counted stay below the licence's user limit (the trial's without a
-    /// licence); archived users count only with includeArchived.
+    /// True while the users counted stay below the license's user limit (the trial's without a
+    /// license); archived users count only with includeArchived.
     /// </summary>
     private async Task<bool> IsUserCountBelowLicenseLimitInternalAsync(bool includeArchived, CancellationToken cancellationToken)
     {

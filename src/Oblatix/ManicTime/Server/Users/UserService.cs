@@ -176,7 +176,7 @@ namespace Oblatix.ManicTime.Server.Users
             // to a null key, and how the lock treats null is decided by AsyncLockWithKey.
             using (await _getOrCreateUserLock.WriteLockAsync(GetUserSourceKey(userSource), cancellationToken))
             {
-                (bool userCreated, ServerUser? user) = await _userDatabase.GetOrAddUserAsync(userSource, cancellationToken);
+                (bool userCreated, ServerUser? user) = await _userDatabase.GetOrAddUserAsync(userSource, IsUserCountBelowLicenseLimitAsync, cancellationToken);
 
                 // A null user means the source is not recognized; no account is created and the
                 // result carries no user.

@@ -20,9 +20,11 @@ public interface IUserDatabase
 
     /// <summary>
     /// Finds the user of the source, or adds it when the source may add users (any but a
-    /// ManicTime user, who is only invited); true when it was added.
+    /// ManicTime user, who is only invited), archived when hasUserLicenseAsync says there is no room;
+    /// true when it was added. A found user whose username changed is saved with the new one.
     /// </summary>
-    Task<(bool Created, ServerUser User)> GetOrAddUserAsync(IUserSource userSource, CancellationToken cancellationToken);
+    Task<(bool Created, ServerUser User)> GetOrAddUserAsync(IUserSource userSource, Func<CancellationToken, Task<bool>> hasUserLicenseAsync,
+        CancellationToken cancellationToken);
 
     async Task<ServerUser> GetUserAsync(int userId, CancellationToken cancellationToken) =>
         (await GetUsersAsync(cancellationToken, userId)).SingleOrDefault();

@@ -84,16 +84,22 @@ public class UserDatabase(ManicTimeDbConnection db) : IUserDatabase
         return db.ExecuteAsync("UPDATE Users SET Deleted = 1 WHERE UserId = @id", cancellationToken, ("@id", userId));
     }
 
-    public async Task<(bool Created, ServerUser User)> GetOrAddUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+    public async Task<(bool Created, ServerUser User)> GetOrAddUserAsync(IUserSource userSource, Func<CancellationToken, Task<bool>> hasUserLicenseAsync,
+        CancellationToken cancellationToken)
     {
         var user = (await GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken)).SingleOrDefault();
+        if (user != null && user.Username != (userSource.Username ?? ""))
+        {
+            user = await SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken);
+        }
         if (user != null || userSource is ManicTimeUser)
         {
             return (false, user);
         }
         var details = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
         var newUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", details?.Name ?? userSource.Username ?? "");
-        return (true, await SaveAsync(newUser, cancellationToken));
+        // Archive new user if there is no available license; checked before saving, so it is not counted yet.
+        return (true, await SaveAsync(await hasUserLicenseAsync(cancellationToken) ? newUser : newUser.Archive(), cancellationToken));
     }
 
     private static ServerUser Read(DbDataReader r)

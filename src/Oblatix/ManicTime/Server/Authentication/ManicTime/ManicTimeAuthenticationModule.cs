@@ -7,12 +7,14 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 
 /// <summary>
-/// Sign-in of the ManicTime authentication type: HTTP Basic, checked against the users table.
+/// Sign-in for every authentication type: HTTP Basic, checked against the users table. It stands in
+/// for Windows and OpenID Connect sign-in, whose domain and identity provider are not here.
 /// </summary>
 public class ManicTimeAuthenticationModule : Module
 {
@@ -25,7 +27,7 @@ public class ManicTimeAuthenticationModule : Module
 }
 
 public class ManicTimeAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder,
-    IUserDatabase userDatabase, PasswordHasher passwordHasher, ServerRoleDatabase serverRoleDatabase)
+    IUserDatabase userDatabase, PasswordHasher passwordHasher, ServerRoleDatabase serverRoleDatabase, UserService userService)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -38,7 +40,8 @@ public class ManicTimeAuthenticationHandler(IOptionsMonitor<AuthenticationScheme
         var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Parameter)).Split(':', 2);
         var users = await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(UserType.ManicTimeUser, credentials[0].ToLowerInvariant()), Context.RequestAborted);
         var user = users.SingleOrDefault(u => u.LockSecret == null);
-        if (user?.Password == null || credentials.Length != 2 || !passwordHasher.VerifyPassword(user.Password, credentials[1]))
+        if (user?.Password == null || credentials.Length != 2 || !passwordHasher.VerifyPassword(user.Password, credentials[1])
+            || (await userService.GetOrCreateUserAsync(new ManicTimeUser(user.Username), Context.RequestAborted)).Result != GetOrCreateUserOperationResult.Success)
         {
             return AuthenticateResult.Fail("Invalid username or password.");
         }

@@ -3,7 +3,7 @@ namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
 public class ClientSettingsGlobalDto
 {
     /// <summary>
-    /// Until a licence is saved, the server runs as a trial.
+    /// Until a license is saved, the server runs as a trial.
     /// </summary>
     public ClientSettingsLicensingDto Licensing { get; set; } = new() { License = "None" };
 }
