@@ -79,9 +79,12 @@ internal class FileSystemXmlRepository : IXmlRepository
         {
             // A file that cannot be decrypted or parsed is logged and deleted, so it is not
             // retried on the next read. A changed key or IV will therefore remove every stored key
-            // file.
+            // file. A file that cannot be read (locked, an IO error) is kept for the next read.
             logger.LogError(ex, "Failed parsing XElement from {Path}", filePath);
-            File.Delete(filePath);
+            if (ex is not IOException)
+            {
+                File.Delete(filePath);
+            }
         }
 
         return element;

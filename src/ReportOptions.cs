@@ -165,7 +165,7 @@ internal class ReportOptions
 	{
 		writer.WriteStartElement("ApplicationAccess");
 		writer.WriteElementString("UserName", Title);
-		if (encryptPassword)
+		if (!encryptPassword)
 			writer.WriteElementString("Comment", Comment);
 		XmlKeyHelper.Write(SigningKey, writer, "Password", encryptPassword);
 		writer.WriteElementString("EncryptedPassword", Convert.ToBase64String(Thumbnail));

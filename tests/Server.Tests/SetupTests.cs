@@ -95,7 +95,8 @@ public class SetupTests(ServerFixture server)
     {
         var client = server.Client((await server.CreateUserAsync()).Username, ServerFixture.UserPassword);
         foreach (var request in new Func<Task<HttpResponseMessage>>[] { () => client.GetAsync("ui-api/setup"), () => client.PostAsync("ui-api/setup", Form(("serverUrl", "http://x/"))),
-            () => client.GetAsync("ui-api/setup-obsolete"), () => client.PostAsync("ui-api/setup-obsolete", Form(("serverUrl", "http://x/"))), () => client.GetAsync("ui-api/setup-obsolete/checkUser?clientUsername=a") })
+            () => client.GetAsync("ui-api/setup-obsolete"), () => client.PostAsync("ui-api/setup-obsolete", Form(("serverUrl", "http://x/"))), () => client.GetAsync("ui-api/setup-obsolete/checkUser?clientUsername=a"),
+            () => client.GetAsync("ui-api/setup/checkUser?clientUsername=a") })
         {
             Assert.Equal(HttpStatusCode.Forbidden, (await request()).StatusCode);
         }

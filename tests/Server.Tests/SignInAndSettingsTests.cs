@@ -40,7 +40,7 @@ public class SignInAndSettingsTests(ServerFixture server)
     }
 
     [Fact]
-    public void KeysAreStoredEncryptedReadBackAfterRestartAndBrokenFilesAreDeleted()
+    public void KeysAreStoredEncryptedReadBackAfterRestartAndBrokenFilesAreDeletedButUnreadableOnesKept()
     {
         server.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Protect("payload");
         var directory = Path.Combine(server.Services.GetRequiredService<IGlobalAppSettingsSnapshot>().DataDir(), "EncryptionKeys");
@@ -61,6 +61,12 @@ public class SignInAndSettingsTests(ServerFixture server)
         Assert.Equal(files.Length, server.Services.GetRequiredService<FileSystemXmlRepository>().GetAllElements().Count);
         Assert.False(File.Exists(broken));
         Assert.Contains(server.Logs, line => line.StartsWith("Failed parsing XElement from " + broken));
+
+        using (File.Open(files[0], FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Equal(files.Length - 1, server.Services.GetRequiredService<FileSystemXmlRepository>().GetAllElements().Count);
+        }
+        Assert.True(File.Exists(files[0]));
     }
 
     [Fact]

@@ -9,12 +9,13 @@ namespace Server.Tests;
 public class StartTests(ServerFixture server)
 {
     [Fact]
-    public void ReportOptionsSurviveAnXmlRoundTrip()
+    public void ReportOptionsSurviveAnXmlRoundTripAndTheProtectedFormHoldsNoClearComment()
     {
         var options = new ReportOptions { Title = "Weekly", Comment = "secret note", Rank = 2, Kind = SettingKind.Api, IsEnabled = true, IsLocked = false };
 
         var copy = new ReportOptions();
-        copy.LoadFromXml(options.ToXml(true));
+        copy.LoadFromXml(options.ToXml(false));
+        Assert.DoesNotContain("secret note", options.ToXml(true));
 
         Assert.Equal(("Weekly", "secret note", 2, SettingKind.Api, true, false),
             (copy.Title, copy.Comment, copy.Rank, copy.Kind, copy.IsEnabled, copy.IsLocked));

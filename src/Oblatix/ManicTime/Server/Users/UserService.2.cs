@@ -163,7 +163,8 @@ public partial class UserService(
 
 		// Searches the current domain by the account name. If the user is not found, nothing is
 		// written. If found, the display name from the directory is stored as given.
-		var userPrincipal = UserPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain), IdentityType.SamAccountName, user.Username);
+		using var context = new PrincipalContext(ContextType.Domain);
+		using var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, user.Username);
 
 		if (userPrincipal is not null)
 		{

@@ -110,7 +110,7 @@ namespace Oblatix.ManicTime.Server.Users
                 }
 
                 string name = GetName(activeDirectoryUserInfo);
-                string? fullName = activeDirectoryUserInfo.GetAttributeString(ADAttribute.UserPrincipalName);
+                string? fullName = activeDirectoryUserInfo.GetAttributeString(ADAttribute.DisplayName);
 
                 await _userDatabase.UpdateBasicUserDataAsync(user.UserId, name, null, fullName, cancellationToken);
             }

@@ -51,11 +51,12 @@ public class WindowsUserFinder : IWindowsUserFinder
                 try
                 {
                     using var context = new PrincipalContext(ContextType.Domain);
-                    var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.Sid, securityIdentifier);
+                    using var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.Sid, securityIdentifier);
                     return userPrincipal == null ? null : new ActiveDirectoryUserInfo(context.Name, new Dictionary<ADAttribute, string>
                     {
                         [ADAttribute.SamAccountName] = userPrincipal.SamAccountName,
                         [ADAttribute.UserPrincipalName] = userPrincipal.UserPrincipalName,
+                        [ADAttribute.DisplayName] = userPrincipal.DisplayName,
                     });
                 }
                 catch (Exception e)
@@ -113,7 +114,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             using var context = new PrincipalContext(contextType);
-            var userPrincipal = UserPrincipal.FindByIdentity(context, securityId);
+            using var userPrincipal = UserPrincipal.FindByIdentity(context, securityId);
             if (userPrincipal != null)
             {
                 return userPrincipal.DisplayName;

@@ -3,7 +3,8 @@ namespace Oblatix.ManicTime.Server.Plugins.ImportSources.ActiveDirectory;
 public enum ADAttribute
 {
     SamAccountName,
-    UserPrincipalName
+    UserPrincipalName,
+    DisplayName
 }
 
 /// <summary>

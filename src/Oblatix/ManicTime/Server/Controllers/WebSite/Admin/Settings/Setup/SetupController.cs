@@ -147,6 +147,8 @@ public class SetupController : Controller
     [Route("checkUser")]
     public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -182,7 +184,7 @@ public class SetupController : Controller
             {
                 // Password is probably masked and could not be changed by client
                 // Use old password, we need this to verify the entered user credentials
-                var currentDeploymentContent = globalAppSettingsSnapshot.GetDeploymentFile();
+                var currentDeploymentContent = globalAppSettingsSnapshot.GetDeploymentContent();
                 DeploymentFileHelper.Normalize(currentDeploymentContent, false);
                 clientPassword = currentDeploymentContent?.Server?.Password;
             }
