@@ -55,7 +55,6 @@ public class WindowsUserFinder : IWindowsUserFinder
                     return userPrincipal == null ? null : new ActiveDirectoryUserInfo(context.Name, new Dictionary<ADAttribute, string>
                     {
                         [ADAttribute.SamAccountName] = userPrincipal.SamAccountName,
-                        [ADAttribute.UserPrincipalName] = userPrincipal.UserPrincipalName,
                         [ADAttribute.DisplayName] = userPrincipal.DisplayName,
                     });
                 }

@@ -3,7 +3,6 @@ namespace Oblatix.ManicTime.Server.Plugins.ImportSources.ActiveDirectory;
 public enum ADAttribute
 {
     SamAccountName,
-    UserPrincipalName,
     DisplayName
 }
 
