@@ -1,14 +1,14 @@
 using System.Text;
 
 /// <summary>
-/// Fills the encrypted and decrypted comment bytes of a report option on first use.
+/// Fills the encrypted and decrypted password bytes of an application access on first use.
 /// </summary>
 internal static class LazyLoader
 {
-    public static void Load(ReportOptions options)
+    public static void Load(ApplicationAccess access)
     {
-        var encrypted = options.SigningKey.Encrypt(Encoding.UTF8.GetBytes(options.Comment ?? string.Empty), true);
-        options.Thumbnail = encrypted;
-        options.Attachment = options.SigningKey.Decrypt(encrypted, true);
+        var encrypted = access.RsaProvider.Encrypt(Encoding.UTF8.GetBytes(access.Password ?? string.Empty), true);
+        access.EncryptedPassword = encrypted;
+        access.DecryptedPassword = access.RsaProvider.Decrypt(encrypted, true);
     }
 }

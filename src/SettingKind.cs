@@ -1,5 +1,5 @@
 /// <summary>
-/// Where a report option comes from; written to XML as ApiSource unless it is the default.
+/// Where an application access comes from; written to XML as ApiSource unless it is the default.
 /// </summary>
 internal enum SettingKind
 {

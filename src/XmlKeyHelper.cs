@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Xml;
 
 /// <summary>
-/// Creates the RSA provider of a report option and writes and reads its key and byte elements.
+/// Creates the RSA provider of an application access and writes and reads its key and byte elements.
 /// </summary>
 internal static class XmlKeyHelper
 {

@@ -9,17 +9,17 @@ namespace Server.Tests;
 public class StartTests(ServerFixture server)
 {
     [Fact]
-    public void ReportOptionsSurviveAnXmlRoundTripAndTheProtectedFormHoldsNoClearComment()
+    public void ApplicationAccessSurvivesAnXmlRoundTripAndTheProtectedFormHoldsNoClearPassword()
     {
-        var options = new ReportOptions { Title = "Weekly", Comment = "secret note", Rank = 2, Kind = SettingKind.Api, IsEnabled = true, IsLocked = false };
+        var access = new ApplicationAccess { UserName = "someone", Password = "secret note", AccessLevel = 2, ApiSource = SettingKind.Api, IsAutologinSupported = true, IsAutologinEnabled = false };
 
-        var copy = new ReportOptions();
-        copy.LoadFromXml(options.ToXml(false));
-        Assert.DoesNotContain("secret note", options.ToXml(true));
+        var copy = new ApplicationAccess();
+        copy.LoadFromXml(access.ToXml(false));
+        Assert.DoesNotContain("secret note", access.ToXml(true));
 
-        Assert.Equal(("Weekly", "secret note", 2, SettingKind.Api, true, false),
-            (copy.Title, copy.Comment, copy.Rank, copy.Kind, copy.IsEnabled, copy.IsLocked));
-        Assert.Equal("secret note"u8.ToArray(), copy.Attachment);
+        Assert.Equal(("someone", "secret note", 2, SettingKind.Api, true, false),
+            (copy.UserName, copy.Password, copy.AccessLevel, copy.ApiSource, copy.IsAutologinSupported, copy.IsAutologinEnabled));
+        Assert.Equal("secret note"u8.ToArray(), copy.DecryptedPassword);
     }
 
     [Fact]

@@ -4,15 +4,15 @@ using System.Xml;
 using System.IO;
 using System.Globalization;
 
-internal class ReportOptions
+internal class ApplicationAccess
 {
-	public string Title
+	public string UserName
 	{
 		get { return _userName; }
 		set { _userName = value; }
 	}
 
-	public string Comment
+	public string Password
 	{
 		get { return _password; }
 		set
@@ -27,7 +27,7 @@ internal class ReportOptions
 		}
 	}
 	
-	public int Rank
+	public int AccessLevel
 	{
 		get { return _accessLevel; }
 		set
@@ -46,19 +46,19 @@ internal class ReportOptions
 		}
 	}
 
-	public SettingKind Kind
+	public SettingKind ApiSource
 	{
 		get { return _apiSource; }
 		set { _apiSource = value; }
 	}
 
-	public bool IsEnabled
+	public bool IsAutologinSupported
 	{
 		get { return _autologinSupported; }
 		set { _autologinSupported = value; }
 	}
 
-	public bool IsLocked
+	public bool IsAutologinEnabled
 	{
 		get { return _isAutologinEmabled; }
 		set { _isAutologinEmabled = value; }
@@ -69,12 +69,12 @@ internal class ReportOptions
 		get { return _isAutologinEmabled ? 1 : 0; }
 	}
 
-	internal RSACryptoServiceProvider SigningKey
+	internal RSACryptoServiceProvider RsaProvider
 	{
 		get { return _rsaProvider; }
 	}
 	
-	internal byte[] Thumbnail
+	internal byte[] EncryptedPassword
 	{
 		get
 		{
@@ -85,7 +85,7 @@ internal class ReportOptions
 		set { _encryptedPassword = value; }
 	}
 	
-	internal byte[] Attachment
+	internal byte[] DecryptedPassword
 	{
 		get
 		{
@@ -164,23 +164,23 @@ internal class ReportOptions
 	public virtual void WriteXml(XmlWriter writer, bool encryptPassword)
 	{
 		writer.WriteStartElement("ApplicationAccess");
-		writer.WriteElementString("UserName", Title);
+		writer.WriteElementString("UserName", UserName);
 		if (!encryptPassword)
-			writer.WriteElementString("Comment", Comment);
-		XmlKeyHelper.Write(SigningKey, writer, "Password", encryptPassword);
-		writer.WriteElementString("EncryptedPassword", Convert.ToBase64String(Thumbnail));
-		writer.WriteElementString("DecryptedPassword", Convert.ToBase64String(Attachment));
-		writer.WriteElementString("Source", Rank.ToString(CultureInfo.InvariantCulture));
-		if (IsEnabled)
-			writer.WriteElementString("AutologinSupported", IsEnabled.ToString(CultureInfo.InvariantCulture));
-		if (Kind != default(SettingKind))
-			writer.WriteElementString("ApiSource", Kind.ToString());
-		if (!IsLocked)
-			writer.WriteElementString("AutologinEnabled", IsLocked.ToString(CultureInfo.InvariantCulture));
+			writer.WriteElementString("Comment", Password);
+		XmlKeyHelper.Write(RsaProvider, writer, "Password", encryptPassword);
+		writer.WriteElementString("EncryptedPassword", Convert.ToBase64String(EncryptedPassword));
+		writer.WriteElementString("DecryptedPassword", Convert.ToBase64String(DecryptedPassword));
+		writer.WriteElementString("Source", AccessLevel.ToString(CultureInfo.InvariantCulture));
+		if (IsAutologinSupported)
+			writer.WriteElementString("AutologinSupported", IsAutologinSupported.ToString(CultureInfo.InvariantCulture));
+		if (ApiSource != default(SettingKind))
+			writer.WriteElementString("ApiSource", ApiSource.ToString());
+		if (!IsAutologinEnabled)
+			writer.WriteElementString("AutologinEnabled", IsAutologinEnabled.ToString(CultureInfo.InvariantCulture));
 		writer.WriteEndElement();
 	}
 	
-	public ReportOptions()
+	public ApplicationAccess()
 	{
 		_accessLevel = 0;
 		_isAutologinEmabled = true;
