@@ -18,7 +18,7 @@ internal class FileSystemXmlRepository : IXmlRepository
     public FileSystemXmlRepository(IGlobalAppSettingsSnapshot globalAppSettings, ILoggerFactory loggerFactory)
     {
         this.globalAppSettings = globalAppSettings;
-        this.logger = loggerFactory.CreateLogger<ManicTimeAuthenticationModule>();
+        this.logger = loggerFactory.CreateLogger<FileSystemXmlRepository>();
     }
 
     public IReadOnlyCollection<XElement> GetAllElements()

@@ -17,11 +17,11 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        var userInfo = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-        return userInfo == null ? $"Error on timeline {timelineKey}. {ex}" : $"Error on timeline {userInfo.Item1}, {userInfo.Item2}, {userInfo.Item3}, {userInfo.Item4}. {ex}";
+        var timelineInfo = await GetTimelineInfoAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        return timelineInfo == null ? $"Error on timeline {timelineKey}. {ex}" : $"Error on timeline {timelineInfo.Item1}, {timelineInfo.Item2}, {timelineInfo.Item3}, {timelineInfo.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>?> GetTimelineInfoAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {

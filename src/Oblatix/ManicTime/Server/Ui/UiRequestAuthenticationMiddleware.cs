@@ -56,9 +56,9 @@ namespace Oblatix.ManicTime.Server.Ui
             var requestType = requestTypeCache.GetType(requestName);
             // Unknown names, and types without UiRequestAttribute, skip authentication. The
             // controller answers those with 404.
-            var uiRequestCustomAttributes = requestType?.GetCustomAttribute<UiRequestAttribute>(false);
+            var uiRequestAttribute = requestType?.GetCustomAttribute<UiRequestAttribute>(false);
             
-            if (uiRequestCustomAttributes != null && uiRequestCustomAttributes.Access != UiRequestAccess.None)
+            if (uiRequestAttribute != null && uiRequestAttribute.Access != UiRequestAccess.None)
             {
                 var policyProvider = context.RequestServices.GetRequiredService<IAuthorizationPolicyProvider>();
                 // Authenticates with the default policy's schemes. On success, AuthenticateAsync

@@ -96,11 +96,11 @@ namespace Oblatix.ManicTime.Server.Ui
                 Response.ContentType = "application/x-ndjson";
             
                 // T is known only at run time, so reflection binds it to the generic writer.
-                var streamEnumerableAsyncCall = typeof(AsyncEnumerableUiRequestExtensions)
+                var writeToNdJsonStreamAsyncMethod = typeof(AsyncEnumerableUiRequestExtensions)
                     .GetMethod("WriteToNdJsonStreamAsync")
-                    ?? throw new InvalidOperationException("StreamEnumerableAsync method not found");
+                    ?? throw new InvalidOperationException("WriteToNdJsonStreamAsync method not found");
             
-                await (Task)streamEnumerableAsyncCall
+                await (Task)writeToNdJsonStreamAsyncMethod
                     .MakeGenericMethod(streamableTypes.First().GetGenericArguments().Single())
                     .Invoke(null, new[] { result, Response.Body, cancellationToken });
 

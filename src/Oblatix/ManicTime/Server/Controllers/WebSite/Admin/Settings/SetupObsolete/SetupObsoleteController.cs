@@ -48,8 +48,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             }
             // This read normalizes with true, while the save and credential paths pass false.
             DeploymentFileHelper.Normalize(deploymentFile, true);
-            var xml = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
-            return xml;
+            return JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
         }
 
         [Authorize]
@@ -185,7 +184,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 webSiteTracking,
                 webSitesList);
             newDeploymentFile.Screenshots.EnableScreenshots = enableScreenshots;
-            ParseJsonTackingSchedule(
+            ParseJsonTrackingSchedule(
                 newDeploymentFile,
                 trackingScheduleEnabled,
                 trackingScheduleWeekdays,
@@ -306,10 +305,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 updateClientPassword,
                 System.Threading.CancellationToken.None);
 
-            var xml = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFileFromJson);
+            var manicTimeSettings = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFileFromJson);
 
-            var x = new MemoryXmlSerializer<ManicTimeSettings>();
-            var serialized = x.Serialize(xml, false, true, true);
+            var serializer = new MemoryXmlSerializer<ManicTimeSettings>();
+            var serialized = serializer.Serialize(manicTimeSettings, false, true, true);
 
             Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeSettings.xml");
             Response.ContentType = MediaTypes.ApplicationXml;
@@ -391,7 +390,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 .Select(t => t.Trim()).ToArray();
         }
 
-        void ParseJsonTackingSchedule(
+        void ParseJsonTrackingSchedule(
             JsonDeploymentFile dto,
             bool trackingScheduleEnabled,
             string[] trackingScheduleWeekdays,
